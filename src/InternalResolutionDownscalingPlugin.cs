@@ -303,7 +303,7 @@ namespace InternalResolutionDownscaling
 
         private void OnDestroy()
         {
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(PluginGuid);
             if (Instance == this) Instance = null;
             Camera.onPreCull -= OnAnyCamPreCull;
             Camera.onPreRender -= OnAnyCamPreRender;
