@@ -57,6 +57,7 @@ namespace InternalResolutionDownscaling.Tests
             PauseManager.isPaused = false;
             Chainloader.PluginInfos.Clear();
             RiskOfOptions.ModSettingsManager.options.Clear();
+            for (int l = 8; l < 32; l++) LayerMask.layerNames[l] = null;
             Directory.SetCurrentDirectory(oldDir);
             Directory.Delete(dir, true);
         }
