@@ -57,6 +57,8 @@ namespace InternalResolutionDownscaling.Tests
             PauseManager.isPaused = false;
             Chainloader.PluginInfos.Clear();
             RiskOfOptions.ModSettingsManager.options.Clear();
+            RiskOfOptions.ModSettingsManager.SetModDescription(null);
+            RiskOfOptions.ModSettingsManager.SetModIcon(null);
             for (int l = 8; l < 32; l++) LayerMask.layerNames[l] = null;
             Directory.SetCurrentDirectory(oldDir);
             Directory.Delete(dir, true);
