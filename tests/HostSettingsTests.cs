@@ -18,6 +18,15 @@ namespace InternalResolutionDownscaling.Tests
             PauseManager.isPaused = true;
         }
 
+        // One unpaused frame, then a pause that lasts past the 0.3 s settle.
+        private static void UnpauseAndSettleAPause(Host host)
+        {
+            PauseManager.isPaused = false;
+            host.Frames(1);
+            PauseManager.isPaused = true;
+            host.Frames(3, 0.2f);
+        }
+
         [Fact]
         public void SettledPauseInARunCapsTheFrameRateUntilUnpauseSceneChangeQuitOrTheGamesOwnTarget()
         {
@@ -44,17 +53,11 @@ namespace InternalResolutionDownscaling.Tests
 
                 // A target the game sets while capped is kept; the cap comes back only after an
                 // unpause, and quitting puts the game's target back.
-                PauseManager.isPaused = false;
-                host.Frames(1);
-                PauseManager.isPaused = true;
-                host.Frames(3, 0.2f);
+                UnpauseAndSettleAPause(host);
                 Application.targetFrameRate = 90;
                 host.Frames(3, 0.2f);
                 Assert.Equal(90, Application.targetFrameRate);
-                PauseManager.isPaused = false;
-                host.Frames(1);
-                PauseManager.isPaused = true;
-                host.Frames(3, 0.2f);
+                UnpauseAndSettleAPause(host);
                 Assert.Equal(60, Application.targetFrameRate);
                 Application.Quit();
                 Assert.Equal(90, Application.targetFrameRate);
