@@ -117,6 +117,7 @@ namespace InternalResolutionDownscaling
             public Camera sceneCam;
             public Camera uiCam;
             public float originalSceneDepth;
+            public int originalSceneMask;
             public CameraClearFlags originalUiClear;
             public bool uiClearChanged;
         }
@@ -1138,8 +1139,9 @@ namespace InternalResolutionDownscaling
                     sceneCam = rig.sceneCam,
                     uiCam = rig.uiCam,
                     originalSceneDepth = rig.sceneCam.depth,
+                    originalSceneMask = rig.sceneCam.cullingMask,
                 };
-                // Original depth is stored above so Deactivate can restore it.
+                // Original depth and mask are stored above so Deactivate can restore them.
                 rig.sceneCam.depth = SceneCamDepth;
 
                 // UI camera would clear what the upscaler just wrote
@@ -1165,6 +1167,8 @@ namespace InternalResolutionDownscaling
                 {
                     s.sceneCam.targetTexture = null;
                     s.sceneCam.depth = s.originalSceneDepth;
+                    // EnforceTarget may have removed the overlay layer; its bit is put back as it was.
+                    if (dmgLayer >= 0) s.sceneCam.cullingMask |= s.originalSceneMask & (1 << dmgLayer);
                 }
                 // Only clear flags this plugin changed are put back.
                 if (s.uiCam && s.uiClearChanged) s.uiCam.clearFlags = s.originalUiClear;

@@ -95,6 +95,11 @@ namespace InternalResolutionDownscaling.Tests
                 Assert.True(overlay.enabled);
                 host.Frames(1, 0.1f);
                 Assert.False(overlay.enabled);
+
+                // Turning the plugin off gives the overlay layer back to the scene camera.
+                host.Set("General", "Enabled", false);
+                host.Frames(1);
+                Assert.Equal(-1, host.sceneCam.cullingMask);
             }
         }
 
