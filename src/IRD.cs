@@ -5,9 +5,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-#pragma warning disable CS0649 // Field is never assigned to, and will always have its default value
-#pragma warning disable CS0169 // Field is never used
-
 namespace InternalResolutionDownscaling
 {
     /// <summary>
@@ -253,5 +250,3 @@ namespace InternalResolutionDownscaling
         }
     }
 }
-#pragma warning restore CS0649 // Field is never assigned to, and will always have its default value
-#pragma warning restore CS0169 // Field is never used
