@@ -220,9 +220,9 @@ namespace InternalResolutionDownscaling
             catch (Exception) { }
 
             // second camera for the unscaled damage numbers
-            GameObject dmgGo0 = new GameObject("InternalResolutionDownscaling_DamageNumbers");
-            dmgGo0.transform.SetParent(transform, false);
-            overlayCam = dmgGo0.AddComponent<Camera>();
+            GameObject overlayGo = new GameObject("InternalResolutionDownscaling_DamageNumbers");
+            overlayGo.transform.SetParent(transform, false);
+            overlayCam = overlayGo.AddComponent<Camera>();
             overlayCam.cullingMask = 0;
             overlayCam.clearFlags = CameraClearFlags.Depth;
             // One above the upscaler: damage numbers and prices are drawn after the stretched
