@@ -77,7 +77,7 @@ namespace InternalResolutionDownscaling
         private readonly List<Component> holoDead = new List<Component>();
         private int overlayHolos;                 // # of tracked objects currently rendered at native res
         private int occlusionMask = -2;           // -2 = not computed
-        private System.Type costHoloType;
+        private Type costHoloType;
         private bool costHoloTypeResolved;
         private float nextHoloScan;
         private bool holoHooked;
@@ -995,7 +995,7 @@ namespace InternalResolutionDownscaling
 
         private static bool AnySceneCamHdr()
         {
-            foreach (CameraRigController rig in RoR2.CameraRigController.readOnlyInstancesList)
+            foreach (CameraRigController rig in CameraRigController.readOnlyInstancesList)
             {
                 // Only the first valid rig decides HDR for the shared texture.
                 if (rig && rig.sceneCam) return rig.sceneCam.allowHDR;
@@ -1126,7 +1126,7 @@ namespace InternalResolutionDownscaling
                 if (!kv.Key || !kv.Value.sceneCam) deadRigs.Add(kv.Key);
             foreach (CameraRigController key in deadRigs) states.Remove(key);
 
-            foreach (CameraRigController rig in RoR2.CameraRigController.readOnlyInstancesList)
+            foreach (CameraRigController rig in CameraRigController.readOnlyInstancesList)
             {
                 if (!rig || !rig.sceneCam) continue;
                 if (states.ContainsKey(rig)) continue;
